@@ -56,11 +56,8 @@ public static class Json
         var v => Convert.ToString(v, CultureInfo.InvariantCulture),
     };
 
-    public static double Num(object? o, string key, double def) => Get(o, key) switch
-    {
-        int or long or decimal or double or float => Convert.ToDouble(Get(o, key), CultureInfo.InvariantCulture),
-        _ => def,
-    };
+    public static double Num(object? o, string key, double def)
+        => Get(o, key) is int or long or decimal or double or float ? Convert.ToDouble(Get(o, key), CultureInfo.InvariantCulture) : def;
 
     public static bool Bool(object? o, string key) => Get(o, key) is true;
 }

@@ -21,7 +21,6 @@ public class AccountTests
         Assert.Null(Store.Token);
         Approve(Field<Label>(form, "code").Text);
         await Run(form, "PollLink");
-        await Task.Delay(300);
         Assert.NotNull(Store.Token);
         Assert.StartsWith("Shirin Rahimi · Pro", Field<Label>(form, "who").Text);
         Assert.True(Field<TabControl>(form, "tabs").Visible);

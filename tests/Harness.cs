@@ -41,7 +41,6 @@ static class Harness
         while (!Directory.Exists(Path.Combine(Repo, "stubs"))) Repo = Path.GetDirectoryName(Repo)!;
         Directory.CreateDirectory(Temp);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Temp, "config"));
-        Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Temp, "config"));
         // Awaits in the panel then go on without a message loop, as the tests drive it directly.
         WindowsFormsSynchronizationContext.AutoInstall = false;
     }
@@ -114,7 +113,6 @@ static class Harness
         await Run(form, "Connect");
         Approve(Field<Label>(form, "code").Text);
         await Run(form, "PollLink");
-        await Task.Delay(300);
     }
 
     public static string Note(PanelForm form) => Field<Label>(form, "note").Text;
