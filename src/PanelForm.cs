@@ -322,6 +322,8 @@ public class PanelForm : Form
         // Check only exports locally, so it does not need sign-in. Publish does.
         publish.Enabled = !busy && signedIn;
         checkBtn.Enabled = !busy;
+        // A refresh while busy would clear the busy state of a running step, such as an upload.
+        refresh.Enabled = !busy;
 
         // Library screen
         bool showLib = catalog != null;

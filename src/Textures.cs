@@ -48,7 +48,10 @@ namespace Pritanex.Revit
                         // Each root gets both checks before the next root is tried, so a file-name
                         // match under the first root wins over an exact relative match under the
                         // second. Among duplicate names, the first file GetFiles returns is used.
-                        var hits = Directory.GetFiles(r, Path.GetFileName(s), SearchOption.AllDirectories);
+                        // A folder that can't be searched moves on to the next root.
+                        string[] hits;
+                        try { hits = Directory.GetFiles(r, Path.GetFileName(s), SearchOption.AllDirectories); }
+                        catch (Exception) { continue; }
                         if (hits.Length > 0) return hits[0];
                     }
                 }

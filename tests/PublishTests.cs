@@ -27,7 +27,10 @@ public class PublishTests
         await SignIn(form);
         Field<RadioButton>(form, "rNew").Checked = true;
         Field<TextBox>(form, "title").Text = "Villa Sample";
-        await Run(form, "Publish");
+        var upload = Run(form, "Publish");
+        // A refresh during the upload would clear the busy state and allow a second publish.
+        Assert.False(Field<Button>(form, "refresh").Enabled);
+        await upload;
         Assert.StartsWith(Strings.T("published"), Note(form));
         string share = Json.Str(Last(form), "share");
         Assert.StartsWith(Base + "/t/", share);
