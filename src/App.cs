@@ -19,8 +19,7 @@ public class App : IExternalApplication
     {
         try
         {
-            var tab = "vr-tecture";
-            var panel = app.CreateRibbonPanel(tab);
+            var panel = app.CreateRibbonPanel("vr-tecture");
             // Revit loads the command by assembly path and full class name, so renaming or moving
             // OpenCommand must keep this in step.
             var data = new PushButtonData("pritanex_open", "vr-tecture", Assembly.GetExecutingAssembly().Location,
