@@ -140,7 +140,7 @@ class Context : IExportContext
         };
         // Smoothness is clamped to 0..100 and maps to roughness 1..0.1. For example, 50 gives 1 -
         // 0.45 = 0.55.
-        try { pbr.Roughness = 1 - Math.Max(0, Math.Min(100, (int)node.Smoothness)) / 100d * 0.9; }
+        try { pbr.Roughness = 1 - Math.Max(0, Math.Min(100, node.Smoothness)) / 100d * 0.9; }
         catch (Exception) { }
 
         Material? material = null;

@@ -122,7 +122,7 @@ public static class Exporter
         // Any material whose name carries this id counts as existing. The check runs before the
         // transaction, so nothing is created in that case.
         foreach (Element e in new FilteredElementCollector(doc).OfClass(typeof(Material)))
-            if (LibraryName.IdOf(((Material)e).Name, null) == id) return false;
+            if (LibraryName.IdOf(e.Name, null) == id) return false;
 
         using (var tx = new Transaction(doc, "vr-tecture: " + label))
         {
