@@ -222,10 +222,10 @@ class Context : IExportContext
         {
             var p = a.FindByName(name) as AssetPropertyDistance;
             if (p == null) return fallback;
-            double metres = UnitUtils.ConvertToInternalUnits(p.Value, p.GetUnitTypeId());   // → feet (3D export scale)
+            double feet = UnitUtils.ConvertToInternalUnits(p.Value, p.GetUnitTypeId());   // → feet (3D export scale)
             // Zero or negative scales fall back to 1, because they would make the texture tiling
             // divide by nothing.
-            return metres > 1e-6 ? metres : fallback;
+            return feet > 1e-6 ? feet : fallback;
         }
         catch (Exception) { return fallback; }
     }
