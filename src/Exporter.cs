@@ -74,10 +74,10 @@ public static class Exporter
         if (view.IsPerspective)
         {
             ViewOrientation3D orient = view.GetOrientation();
-            // 0.3048 converts Revit feet to metres.
+            // GlbWriter.Metres converts Revit feet to metres.
             res.Start = GlbWriter.Pose(new[] { orient.EyePosition.X, orient.EyePosition.Y, orient.EyePosition.Z },
                 new[] { orient.ForwardDirection.X, orient.ForwardDirection.Y, orient.ForwardDirection.Z },
-                null, 0.3048);
+                null, GlbWriter.Metres);
         }
 
         // Other perspective views inside the box become stops, at most 20, by name.
@@ -94,7 +94,7 @@ public static class Exporter
             if (!insideCrop(orient.EyePosition)) continue;
             Dictionary<string, object>? st = GlbWriter.Pose(new[] { orient.EyePosition.X, orient.EyePosition.Y, orient.EyePosition.Z },
                 new[] { orient.ForwardDirection.X, orient.ForwardDirection.Y, orient.ForwardDirection.Z },
-                v.Name, 0.3048);
+                v.Name, GlbWriter.Metres);
             if (st != null) res.Stops.Add(st);
         }
         return res;

@@ -22,7 +22,7 @@ public class PbrMaterial
 /// </summary>
 public class GlbWriter
 {
-    const double Metres = 0.3048;
+    public const double Metres = 0.3048;
 
     class Batch
     {
