@@ -522,7 +522,7 @@ public class PanelForm : Form
             var r = Export(dir);
             var lines = new List<string>
             {
-                Strings.T("check_line2", r.Triangles.ToString("N0"), r.Materials, r.LibraryMaterials),
+                Strings.T("check_counts", r.Triangles.ToString("N0"), r.Materials, r.LibraryMaterials),
                 Notes(r),
             };
             // Over 1,500,000 triangles adds a warning line.
